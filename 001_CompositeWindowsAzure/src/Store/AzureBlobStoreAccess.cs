@@ -319,7 +319,7 @@ namespace Composite.WindowsAzure.Store
 
                 try
                 {
-                    leaseId = blob.AcquireLease(leaseTime);
+                    leaseId = blob.AcquireLease(leaseTime, null);
                     return true;
                 }
                 catch (StorageException e)
@@ -513,7 +513,7 @@ namespace Composite.WindowsAzure.Store
                     // re-upload; up to 3 retries 100 ms apart.
                     var task = blob.BeginUploadFromStream(stream, null, new BlobRequestOptions
                         {RetryPolicy = new LinearRetry(TimeSpan.FromMilliseconds(100), 3), StoreBlobContentMD5 = true},
-                        null, null);
+                        null, null, null);
                     // The stream is disposed once the upload ends, whether it succeeded or failed.
                     return Task.Factory.FromAsync(task, blob.EndUploadFromStream).ContinueWith(t => stream.Dispose());
                 }

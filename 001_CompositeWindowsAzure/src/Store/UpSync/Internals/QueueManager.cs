@@ -160,7 +160,7 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
 		{
 			// Assumes fullPath starts with the directory path; the separator left after the prefix
 			// is trimmed.
-			return fullPath.Substring(_directory.FullName.Length).TrimStart('\\');
+			return fullPath.Substring(_directory.FullName.Length).Replace('/', '\\').TrimStart('\\');
 		}
 
 		/// <summary>

@@ -67,7 +67,7 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
                             (!rename.IsDirectory && rename.OldSourcePath == sourcePath)
                             ||
                             (rename.IsDirectory &&
-                                sourcePath.StartsWith(rename.OldSourcePath + "\\") &&
+                                sourcePath.StartsWith(rename.OldSourcePath + System.IO.Path.DirectorySeparatorChar) &&
                                 sourcePath.Length > rename.OldSourcePath.Length)
                                 )
 

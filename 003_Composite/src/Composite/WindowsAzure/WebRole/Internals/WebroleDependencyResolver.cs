@@ -9,7 +9,8 @@ using Composite.WindowsAzure.Webrole.ServerConfiguration;
 using Composite.WindowsAzure.WebRole.License;
 using Composite.WindowsAzure.WebRole.Plugins;
 using Composite.WindowsAzure.WebRole.Store;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
 
 
 namespace Composite.WindowsAzure.WebRole.Internals

@@ -6,7 +6,7 @@ namespace Composite.WindowsAzure.WebRole.Plugins
     using Composite.WindowsAzure.WebRole.Websites;
     using Composite.WindowsAzure.WebRole.License;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
 
     /// <summary>

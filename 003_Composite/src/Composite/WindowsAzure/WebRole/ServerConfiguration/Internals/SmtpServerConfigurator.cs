@@ -1,0 +1,9 @@
+using System;
+
+namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
+{
+    internal class SmtpServerConfigurator
+    {
+        public void InstallSmtpServer() { throw new NotImplementedException(); }
+    }
+}
