@@ -3,6 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using Composite.WindowsAzure.Configuration;
 using Composite.WindowsAzure.Store;
+using Xunit;
+
+// The role keeps static state (resolver, up-syncs, trace listeners): tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Composite.WindowsAzure.Tests
 {
