@@ -180,9 +180,9 @@ Example of an environment configuration file:
   <add name=""Environment.WebsitesPath"" value=""c:\www"" />
   <add name=""Environment.RootPath"" value=""c:\azureBlobSync"" />
   
-  <add name=""Composite.WindowsAzure.WebRole.Iis.DeleteDefaultSites"" value=""false"" />
-  <add name=""Composite.WindowsAzure.WebRole.Iis.ManageIisConfiguration"" value=""false"" />  
-  <add name=""Composite.WindowsAzure.WebRole.SmtpServer.Install"" value=""false"" />
+  <add name=""WebRole.Iis.DeleteDefaultSites"" value=""false"" />
+  <add name=""WebRole.Iis.ManageIisConfiguration"" value=""false"" />  
+  <add name=""WebRole.SmtpServer.Install"" value=""false"" />
 </Settings>
 
 
@@ -191,15 +191,15 @@ Example of a webrole configuration file:
 <ServiceConfiguration xmlns=""http://schemas.microsoft.com/ServiceHosting/2008/10/ServiceConfiguration"">
   <Role name=""Composite.WindowsAzure.WebRole.SimpleBoot"">
     <ConfigurationSettings>
-		<Setting name=""Composite.WindowsAzure.WebRole.DisplayName"" value=""Test deployment"" />
-		<Setting name=""Composite.WindowsAzure.WebRole.DeploymentName"" value=""test-deployment"" />
-		<Setting name=""Composite.WindowsAzure.WebRole.Storage.ConnectionString"" value=""DefaultEndpointsProtocol=https;AccountName=...;AccountKey=..."" />
+		<Setting name=""WebRole.DisplayName"" value=""Test deployment"" />
+		<Setting name=""WebRole.Blob.ContainerName"" value=""test-deployment"" />
+		<Setting name=""WebRole.Blob.ConnectionString"" value=""DefaultEndpointsProtocol=https;AccountName=...;AccountKey=..."" />
 		
-		<Setting name=""Composite.WindowsAzure.WebRole.Iis.AppPoolIdleTimeoutMinutes"" value=""60"" />
-		<Setting name=""Composite.WindowsAzure.WebRole.Manager.SleepTimerInMilliSeconds"" value=""5000"" />
+		<Setting name=""WebRole.Iis.AppPoolIdleTimeoutMinutes"" value=""60"" />
+		<Setting name=""WebRole.Blob.UpdateCheckSleepInMilliSeconds"" value=""5000"" />
 
-		<Setting name=""Composite.WindowsAzure.WebRole.Manager.RollingUpdate"" value=""true"" />
-		<Setting name=""Composite.WindowsAzure.WebRole.Manager.RollingUpdateIntervalInSeconds"" value=""30"" /><!-- Maximum supported value is 60 -->
+		<Setting name=""WebRole.Manager.RollingUpdate"" value=""true"" />
+		<Setting name=""WebRole.Manager.RollingUpdateIntervalInSeconds"" value=""30"" /><!-- Maximum supported value is 60 -->
     </ConfigurationSettings>
     <Certificates></Certificates>
   </Role>
