@@ -103,16 +103,18 @@ namespace Composite.WindowsAzure.WebRole.Plugins
                 _iisManager.UpdateBindings(site.Name, site.Bindings);
             }
 
-            var syncAgain = changeSet.StoreName.IsChanged || changeSet.WebsiteType.IsChanged || IsSyncRequested(site, changeSet);
-            if (syncAgain || !site.WriteBackToStore)
+            // A running up-sync is left on for a sync request: stopping it would first write this
+            // instance's older files over the edits that are to be fetched.
+            var storeChanged = changeSet.StoreName.IsChanged || changeSet.WebsiteType.IsChanged;
+            if (storeChanged || !site.WriteBackToStore)
             {
                 StopUpSync(site);
             }
-            if (syncAgain)
+            if (storeChanged || IsSyncRequested(site, changeSet))
             {
                 await DownSyncAsync(site);
             }
-            if (site.WriteBackToStore && (syncAgain || changeSet.WriteBackToStore.IsChanged))
+            if (site.WriteBackToStore && (storeChanged || changeSet.WriteBackToStore.IsChanged))
             {
                 StartUpSync(site);
             }
@@ -159,7 +161,12 @@ namespace Composite.WindowsAzure.WebRole.Plugins
                 UpSyncFrequency, IntegrityCheckFrequency);
 
             // Tells the other instances that the store has this instance's edits.
-            upSync.QueueEmpty += (sender, e) => WriteLastSynchronized(site);
+            var written = new ConcurrentQueue<string>();
+            upSync.FileUpsynced += (sender, e) =>
+            {
+                foreach (var manipulation in e.Manipulations.Where(m => m.Path != null)) written.Enqueue(manipulation.Path);
+            };
+            upSync.QueueEmpty += (sender, e) => WriteLastSynchronized(site, written);
         }
 
         private void StopUpSync(WebsiteSetting site)
@@ -167,13 +174,19 @@ namespace Composite.WindowsAzure.WebRole.Plugins
             UpSyncController.Deactivate(GetWebsiteDirectory(site));
         }
 
-        private void WriteLastSynchronized(WebsiteSetting site)
+        /// <summary>
+        /// Writes who wrote to the store, when, and which paths.
+        /// </summary>
+        private void WriteLastSynchronized(WebsiteSetting site, ConcurrentQueue<string> written)
         {
-            var content = _roleEnvironment.RoleInstanceId + " " + DateTime.UtcNow.ToString("o");
-            _lastSynchronizedWritten[site.Name] = content;
+            var content = new StringBuilder(_roleEnvironment.RoleInstanceId + " " + DateTime.UtcNow.ToString("o")).AppendLine();
+            string path;
+            while (written.TryDequeue(out path)) content.AppendLine(path);
 
+            var text = content.ToString();
+            _lastSynchronizedWritten[site.Name] = text;
             _store.WebsiteConfigurationStoreProvider(site.StoreName)
-                .UploadFile(WebsiteSetting.LAST_SYNCHRONIZED_FILE, () => new MemoryStream(Encoding.UTF8.GetBytes(content)));
+                .UploadFile(WebsiteSetting.LAST_SYNCHRONIZED_FILE, () => new MemoryStream(Encoding.UTF8.GetBytes(text)));
         }
 
         private DirectoryInfo GetWebsiteDirectory(WebsiteSetting site)
