@@ -88,6 +88,13 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
                 pool.ProcessModel.UserName = username;
                 pool.ProcessModel.Password = userPassword;
 
+                // A site kept from an earlier start of the role is made again.
+                var existing = serverManager.Sites[name];
+                if (existing != null)
+                {
+                    serverManager.Sites.Remove(existing);
+                }
+
                 var site = serverManager.Sites.Add(name, path, 80);
                 site.ApplicationDefaults.ApplicationPoolName = pool.Name;
                 SetBindings(site, bindings);

@@ -1,0 +1,199 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading;
+using System.Xml.Linq;
+using Composite.WindowsAzure.Configuration;
+using Composite.WindowsAzure.QuabeFen;
+using Composite.WindowsAzure.Store;
+using Composite.WindowsAzure.Store.UpSync;
+using Composite.WindowsAzure.WebRole;
+using Composite.WindowsAzure.WebRole.Websites;
+using Xunit;
+
+namespace Composite.WindowsAzure.Tests
+{
+    /// <summary>
+    /// The provisioner plug-in through the role as QuabeFen starts it, against Azurite and the web
+    /// server stand-in.
+    /// </summary>
+    public class ProvisionerTests : IDisposable
+    {
+        private readonly TestStorage _storage = new TestStorage();
+        private readonly string _webServer = WebServerStandIn.UseFreshState();
+        private readonly AzureStorageStore _store;
+        private readonly string _siteStore = TestStorage.UniqueName("site");
+        private readonly List<CompositeWebRole> _roles = new List<CompositeWebRole>();
+
+        public ProvisionerTests()
+        {
+            _store = _storage.CreateStore();
+        }
+
+        public void Dispose()
+        {
+            _roles.ForEach(r => r.OnStop());
+        }
+
+        private void SeedSite(string runtime, string bindings = "<Binding hostname=\"site.example\" port=\"80\"/>")
+        {
+            var website = _store.WebsiteStoreProvider(_siteStore);
+            Upload(website, "index.html", "hello");
+            Upload(website, "old.txt", "old");
+            Upload(website, "css\\site.css", "body{}");
+            Upload(website, "App_Data\\Composite\\Cache\\x.bin", "cache");
+            Upload(website, "App_Data\\Composite\\Configuration\\C1ConsoleAccess.xml", "<ConsoleAccess enabled=\"false\"/>");
+            WriteConfiguration("<Configuration>" + runtime + "<Bindings>" + bindings + "</Bindings></Configuration>");
+            WriteWebsites("<Websites><Website name=\"site\" storename=\"" + _siteStore + "\"/></Websites>");
+        }
+
+        private void WriteConfiguration(string xml)
+        {
+            _store.WebsiteConfigurationStoreProvider(_siteStore).SaveXDocument(XDocument.Parse(xml), WebsiteSetting.WEBSITE_CONFIGFILE);
+        }
+
+        private void WriteWebsites(string xml)
+        {
+            _store.DeploymentConfigurationStoreProvider().SaveXDocument(XDocument.Parse(xml), "Websites.xml");
+        }
+
+        private static void Upload(IStoreAccess access, string path, string text)
+        {
+            access.UploadFile(path, () => new MemoryStream(Encoding.UTF8.GetBytes(text)));
+        }
+
+        /// <summary>
+        /// Starts an instance with its own id and folders, as QuabeFen does; returns its website
+        /// list controller, which the role polls.
+        /// </summary>
+        private WebsiteSettingsController StartInstance(string instanceId, bool lowest, out string siteFolder)
+        {
+            var settings = new DictionarySettings
+            {
+                { "Environment.RoleInstanceId", instanceId },
+                { "Environment.IsThisTheLowestInstance", lowest.ToString() },
+                { "Environment.NumberOfInstances", "2" },
+                { "Environment.DeploymentId", "TestDeployment" },
+                { "Environment.WebsitesPath", _storage.Folder(instanceId + "-www").FullName },
+                { "Environment.RootPath", _storage.Folder(instanceId + "-root").FullName },
+                { CompositeAzureSettings.CONFIG_IIS_MANAGEIISCONFIGURATION, "false" },
+            };
+            foreach (var setting in _storage.Settings) settings.Add(setting.Key, setting.Value);
+
+            var role = new CompositeWebRole(settings, new ServiceRoleEnvironment(settings));
+            _roles.Add(role);
+            role.OnStart();
+
+            siteFolder = Path.Combine(_storage.Folder(instanceId + "-www").FullName, "site");
+            return CompositeWebRole.DependencyResolver.GetService<WebsiteSettingsController>();
+        }
+
+        private static void WaitFor(Func<bool> condition, Action poll = null)
+        {
+            var until = DateTime.Now.AddSeconds(40);
+            while (!condition() && DateTime.Now < until)
+            {
+                poll?.Invoke();
+                Thread.Sleep(500);
+            }
+            Assert.True(condition());
+        }
+
+        private static bool IsUpSyncing(string folder)
+        {
+            return UpSyncController.GetQueueLengths().Keys.Any(k => k.StartsWith(folder + " -> "));
+        }
+
+        [Fact]
+        public void AddedSiteIsSyncedServedAndReported()
+        {
+            SeedSite("<Runtime writeback=\"false\" websiteType=\"composite-c1\"/>");
+
+            string folder;
+            StartInstance("Test_IN_0", true, out folder);
+
+            Assert.Equal("hello", File.ReadAllText(Path.Combine(folder, "index.html")));
+            Assert.True(File.Exists(Path.Combine(folder, "css", "site.css")));
+            Assert.False(File.Exists(Path.Combine(folder, "App_Data", "Composite", "Cache", "x.bin")));
+
+            var site = WebServerStandIn.Site(_webServer, "site");
+            Assert.Equal(folder, (string)site.Attribute("physicalPath"));
+            Assert.Equal("*:80:site.example", (string)site.Element("binding").Attribute("bindingInformation"));
+
+            var statusStore = _store.WebsiteStatusProvider(_siteStore);
+            var statusFile = statusStore.GetAllFileProfiles().Single().Path;
+            Assert.Contains("Test_IN_0", statusFile);
+            Assert.Equal("running", (string)statusStore.GetXDocument(statusFile).Root.Attribute("status"));
+        }
+
+        [Fact]
+        public void LocalEditsReachTheStoreAndTheOtherInstance()
+        {
+            SeedSite("<Runtime writeback=\"true\" websiteType=\"plain\"/>");
+            string writer, reader;
+            StartInstance("Test_IN_0", true, out writer);
+            var readerController = StartInstance("Test_IN_1", false, out reader);
+
+            File.WriteAllText(Path.Combine(writer, "index.html"), "edited");
+            File.WriteAllText(Path.Combine(writer, "new.txt"), "new");
+            File.Move(Path.Combine(writer, "css", "site.css"), Path.Combine(writer, "css", "renamed.css"));
+            File.Delete(Path.Combine(writer, "old.txt"));
+
+            var website = _store.WebsiteStoreProvider(_siteStore);
+            WaitFor(() => website.HasFile("new.txt") && website.HasFile("css\\renamed.css") && !website.HasFile("css\\site.css")
+                && !website.HasFile("old.txt") && website.GetFileContentAsync("index.html").Result == "edited");
+
+            WaitFor(() => File.Exists(Path.Combine(reader, "new.txt")) && File.Exists(Path.Combine(reader, "css", "renamed.css"))
+                    && !File.Exists(Path.Combine(reader, "css", "site.css")) && !File.Exists(Path.Combine(reader, "old.txt"))
+                    && File.ReadAllText(Path.Combine(reader, "index.html")) == "edited",
+                readerController.CheckForWebsiteChanges);
+        }
+
+        [Fact]
+        public void ConfigurationChangesReachTheWebServerAndTheUpSync()
+        {
+            SeedSite("<Runtime writeback=\"true\" websiteType=\"plain\"/>");
+            string folder;
+            var controller = StartInstance("Test_IN_0", true, out folder);
+            Assert.True(IsUpSyncing(folder));
+
+            WriteConfiguration("<Configuration><Runtime writeback=\"false\" websiteType=\"plain\"/><Bindings>"
+                + "<Binding hostname=\"site.example\" port=\"80\"/><Binding hostname=\"new.example\" port=\"8080\"/></Bindings></Configuration>");
+            controller.CheckForWebsiteChanges();
+
+            var bindings = WebServerStandIn.Site(_webServer, "site").Elements("binding").Select(b => (string)b.Attribute("bindingInformation"));
+            Assert.Equal(new[] { "*:80:site.example", "*:8080:new.example" }, bindings);
+            Assert.False(IsUpSyncing(folder));
+        }
+
+        [Fact]
+        public void AdminConsoleIsOnOnlyOnTheLowestInstance()
+        {
+            SeedSite("<Runtime writeback=\"true\" websiteType=\"composite-c1\"/>");
+            string lowest, other;
+            StartInstance("Test_IN_0", true, out lowest);
+            StartInstance("Test_IN_1", false, out other);
+
+            Func<string, string> enabled = folder => (string)XDocument.Load(Path.Combine(folder, "App_Data", "Composite", "Configuration", "C1ConsoleAccess.xml")).Root.Attribute("enabled");
+            Assert.Equal("true", enabled(lowest));
+            Assert.Equal("false", enabled(other));
+        }
+
+        [Fact]
+        public void RemovedSiteLosesItsWebServerSiteAndUpSync()
+        {
+            SeedSite("<Runtime writeback=\"true\" websiteType=\"plain\"/>");
+            string folder;
+            var controller = StartInstance("Test_IN_0", true, out folder);
+            Assert.NotNull(WebServerStandIn.Site(_webServer, "site"));
+
+            WriteWebsites("<Websites/>");
+            controller.CheckForWebsiteChanges();
+
+            Assert.Null(WebServerStandIn.Site(_webServer, "site"));
+            Assert.False(IsUpSyncing(folder));
+        }
+    }
+}
