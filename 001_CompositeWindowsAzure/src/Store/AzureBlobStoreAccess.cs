@@ -267,7 +267,7 @@ namespace Composite.WindowsAzure.Store
             {
                 var oldBlob = GetBlobReference(storePathOld);
                 var newBlob = GetBlobReference(storePathNew);
-                newBlob.StartCopyAsync(oldBlob);
+                newBlob.StartCopyAsync(oldBlob).Wait();
 
 
                 oldBlob.DeleteIfExists();
@@ -468,7 +468,7 @@ namespace Composite.WindowsAzure.Store
             var newPath = storeDirectoryPathNew + relativeFileName;
 
             var newBlob = GetBlobReference(newPath);
-            newBlob.StartCopyAsync(oldBlob);
+            newBlob.StartCopyAsync(oldBlob).Wait();
 
             oldBlob.Delete();
         }
