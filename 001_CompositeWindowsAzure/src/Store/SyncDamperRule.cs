@@ -13,15 +13,12 @@ namespace Composite.WindowsAzure.Store
 
         protected SyncDamperRule(string filePattern)
         {
-            FilePattern = filePattern;
             if (filePattern != null)
             {
                 _regex = new Regex("^" + Regex.Escape(filePattern.Replace('/', '\\')).Replace(@"\*", ".*") + @"(\\.*)?$",
                     RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
             }
         }
-
-        public string FilePattern { get; }
 
         public bool IsMatch(string path)
         {

@@ -65,22 +65,9 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
 		{
 			var eventCapsule = _queueManager.ReserveEventCapsule();
 
-			if (File.Exists(e.FullPath))
+			if (!EnqueueExisting(e.FullPath, eventCapsule))
 			{
-				_queueManager.EnqueueFileUploadEvent(e.FullPath, eventCapsule);
-			}
-			else if (Directory.Exists(e.FullPath) && AddDirectory(e.FullPath))
-			{
-				// A folder that arrives with content (moved in) raises no events for its files.
-				_queueManager.EnqueueNoop(eventCapsule);
-				foreach (var file in Directory.GetFiles(e.FullPath, "*", SearchOption.AllDirectories))
-				{
-					_queueManager.EnqueueFileUploadEvent(file, _queueManager.ReserveEventCapsule());
-				}
-			}
-			else
-			{
-				// A folder's own change, or a file already gone again.
+				// A file already gone again.
 				_queueManager.EnqueueNoop(eventCapsule);
 			}
 		}
@@ -88,6 +75,13 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
 		private void OnDeleted(object sender, FileSystemEventArgs e)
 		{
 			var eventCapsule = _queueManager.ReserveEventCapsule();
+
+			// Mono raises each event on its own task, so events can be handled out of order: a
+			// path that is there again was created after this delete.
+			if (EnqueueExisting(e.FullPath, eventCapsule))
+			{
+				return;
+			}
 
 			if (RemoveDirectory(e.FullPath))
 			{
@@ -97,6 +91,35 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
 			{
 				_queueManager.EnqueueFileDeleteEvent(e.FullPath, eventCapsule);
 			}
+		}
+
+		/// <summary>
+		/// Fills the capsule for a path that exists now; returns false when it does not.
+		/// </summary>
+		private bool EnqueueExisting(string fullPath, EventCapsule eventCapsule)
+		{
+			if (File.Exists(fullPath))
+			{
+				_queueManager.EnqueueFileUploadEvent(fullPath, eventCapsule);
+			}
+			else if (Directory.Exists(fullPath))
+			{
+				_queueManager.EnqueueNoop(eventCapsule);
+				// A folder that arrives with content (moved in) raises no events for its files; a
+				// known folder's own change needs nothing.
+				if (AddDirectory(fullPath))
+				{
+					foreach (var file in Directory.GetFiles(fullPath, "*", SearchOption.AllDirectories))
+					{
+						_queueManager.EnqueueFileUploadEvent(file, _queueManager.ReserveEventCapsule());
+					}
+				}
+			}
+			else
+			{
+				return false;
+			}
+			return true;
 		}
 
 		private void OnRenamed(object sender, RenamedEventArgs e)

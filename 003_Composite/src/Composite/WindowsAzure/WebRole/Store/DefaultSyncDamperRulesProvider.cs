@@ -43,6 +43,8 @@ namespace Composite.WindowsAzure.WebRole.Store
             // them, so the ignore patterns come first in the list.
             _upSyncDampers = new List<SyncDamperRule>(_ignoreDampers)
                                                                                          {
+                                            // Overruling the Console to ignore map console access file - do not handle multiple changes
+                                            new NoSyncDamperRule("App_Data\\Composite\\Configuration\\C1ConsoleAccess.xml"),
             
                                             new SlidingWindowSyncDamperRule("App_Data\\Composite\\Packages",
                                                                             TimeSpan.FromSeconds(60),
@@ -56,9 +58,6 @@ namespace Composite.WindowsAzure.WebRole.Store
                                             new SlidingWindowSyncDamperRule("*.*",
                                                                             TimeSpan.FromSeconds(10),
                                                                             TimeSpan.FromSeconds(5)),
-
-                                            // Overruling the Console to ignore map console access file - do not handle multiple changes
-                                            new NoSyncDamperRule("App_Data\\Composite\\Configuration\\C1ConsoleAccess.xml")
                                         };
         }
 
