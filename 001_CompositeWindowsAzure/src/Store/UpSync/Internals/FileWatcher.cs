@@ -9,7 +9,8 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
 {
 	/// <summary>
 	/// Turns the file system events of a folder and its subfolders into queued manipulations. The
-	/// place in the queue is reserved when the event arrives, so the order is kept.
+	/// place in the queue is reserved when the event is handled, before the path is looked at, so
+	/// the last place for a path holds its latest state.
 	/// </summary>
 	internal class FileWatcher
 	{
