@@ -129,6 +129,44 @@ namespace Composite.WindowsAzure.Tests
         }
 
         [Fact]
+        public void SitesAddedInOneCheckAreAllInTheWebServer()
+        {
+            // Enough sites that some of their down-syncs end together.
+            var names = Enumerable.Range(0, 8).Select(i => "site" + i).ToArray();
+            foreach (var name in names)
+            {
+                Upload(_store.WebsiteStoreProvider(_siteStore + name), "index.html", name);
+                _store.WebsiteConfigurationStoreProvider(_siteStore + name).SaveXDocument(XDocument.Parse(
+                    "<Configuration><Runtime writeback=\"false\" websiteType=\"plain\"/><Bindings><Binding hostname=\"" + name + ".example\" port=\"80\"/></Bindings></Configuration>"),
+                    WebsiteSetting.WEBSITE_CONFIGFILE);
+            }
+            WriteWebsites("<Websites>" + string.Concat(names.Select(n => "<Website name=\"" + n + "\" storename=\"" + _siteStore + n + "\"/>")) + "</Websites>");
+
+            string folder;
+            StartInstance("Test_IN_0", true, out folder);
+
+            Assert.All(names, name => Assert.NotNull(WebServerStandIn.Site(_webServer, name)));
+        }
+
+        [Fact]
+        public void ReplacedManagerHandsEachChangeToThePluginsOnce()
+        {
+            SeedSite("<Runtime writeback=\"false\" websiteType=\"plain\"/>");
+            string folder;
+            var controller = StartInstance("Test_IN_0", true, out folder);
+
+            // As the role's health check does after a breakdown: the old manager stops, a new one
+            // from the resolver starts.
+            _roles.Single().OnStop();
+            CompositeWebRole.DependencyResolver.WebRoleManager.InitializeManager();
+
+            // A second handler would delete the site twice, and the second delete throws.
+            WriteWebsites("<Websites/>");
+            controller.CheckForWebsiteChanges();
+            Assert.Null(WebServerStandIn.Site(_webServer, "site"));
+        }
+
+        [Fact]
         public void LocalEditsReachTheStoreAndTheOtherInstance()
         {
             SeedSite("<Runtime writeback=\"true\" websiteType=\"plain\"/>");

@@ -97,13 +97,18 @@ namespace Composite.WindowsAzure.Tests
             {
                 new WebsiteBinding { Port = 80, Hostname = "a.example" },
                 new WebsiteBinding { Port = 443, Hostname = "a.example", SslThumbprint = "0A1B", UseServerNameIndication = true }
-            }, "user", null);
+            }, "user", "secret");
+            iis.CreateSite("nopassword", "/tmp/www/nopassword", new WebsiteBinding[0], "user", null);
 
             var site = WebServerStandIn.Site(_state, "site");
             Assert.Equal("/tmp/www/site", (string)site.Attribute("physicalPath"));
             Assert.Equal(new[] { "http *:80:a.example  ", "https *:443:a.example 0A1B Sni" }, Bindings(site));
             var pool = XDocument.Load(_state).Root.Element("applicationPools").Elements("add").Single(p => (string)p.Attribute("name") == (string)site.Attribute("applicationPool"));
-            Assert.Equal(new[] { "SpecificUser", "user", null }, new[] { "identityType", "userName", "password" }.Select(a => (string)pool.Attribute(a)));
+            Func<string, string[]> identity = name => new[] { "identityType", "userName", "password" }
+                .Select(a => (string)XDocument.Load(_state).Root.Element("applicationPools").Elements("add").Single(p => (string)p.Attribute("name") == name).Attribute(a)).ToArray();
+            Assert.Equal(new[] { "SpecificUser", "user", "secret" }, identity((string)site.Attribute("applicationPool")));
+            // A pool under an account with no password does not start, so it keeps its default identity.
+            Assert.Equal(new[] { "ApplicationPoolIdentity", null, null }, identity("nopassword"));
             Assert.Equal("hostnameport=a.example:443 certhash=0A1B", string.Join(" ", XDocument.Load(_state).Root.Element("sslCertificates").Element("sslcert").Attributes().Take(2).Select(a => a.Name + "=" + a.Value)));
 
             iis.UpdateBindings("site", new[] { new WebsiteBinding { Port = 8443, Hostname = "b.example", SslThumbprint = "0C" } });

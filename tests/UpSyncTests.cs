@@ -178,6 +178,7 @@ namespace Composite.WindowsAzure.Tests
             {
                 Thread.Sleep(100);
             }
+            Assert.True(condition());
         }
     }
 }

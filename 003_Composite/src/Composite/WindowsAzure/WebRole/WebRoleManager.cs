@@ -183,6 +183,7 @@ namespace Composite.WindowsAzure.WebRole
         internal void Stop()
         {
             Trace.TraceInformation("Stopping Webrole Manager");
+            _websiteSettings.WebsiteSettingsChecked -= _websiteSettingsManager_WebsiteSettingsChecked;
             // Every plugin is disposed even if an earlier one throws.
             foreach (var plugin in _websitePlugins.SelectMany(s => s).OrderBy(s => s.Priority))
             {

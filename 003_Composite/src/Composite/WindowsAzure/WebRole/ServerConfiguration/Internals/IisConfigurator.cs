@@ -15,8 +15,13 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
     /// </summary>
     internal class IisConfigurator : IIisManager
     {
+        // Each commit writes the whole configuration, so calls from parallel site checks and from
+        // every instance of this class take their turn.
+        private static readonly object ServerManagerLock = new object();
+
         public void SetApplicationPoolIdleTimeout(TimeSpan idleTimeout)
         {
+            lock (ServerManagerLock)
             using (var serverManager = new ServerManager())
             {
                 // The defaults carry the timeout to pools made later (one per site).
@@ -33,6 +38,7 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
 
         public void ClearAllSites()
         {
+            lock (ServerManagerLock)
             using (var serverManager = new ServerManager())
             {
                 var names = serverManager.Sites.Select(s => s.Name).ToList();
@@ -57,6 +63,7 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
 
         public void RestartSite(string name)
         {
+            lock (ServerManagerLock)
             using (var serverManager = new ServerManager())
             {
                 var site = GetSite(serverManager, name);
@@ -69,6 +76,7 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
 
         public void UpdateBindings(string name, IEnumerable<WebsiteBinding> bindings)
         {
+            lock (ServerManagerLock)
             using (var serverManager = new ServerManager())
             {
                 SetBindings(GetSite(serverManager, name), bindings);
@@ -80,13 +88,18 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
 
         public void CreateSite(string name, string path, IEnumerable<WebsiteBinding> bindings, string username, string userPassword)
         {
+            lock (ServerManagerLock)
             using (var serverManager = new ServerManager())
             {
-                // Each site runs in its own pool under the given account.
+                // Each site runs in its own pool, under the given account when it has a password;
+                // a pool under an account with no password does not start.
                 var pool = serverManager.ApplicationPools[name] ?? serverManager.ApplicationPools.Add(name);
-                pool.ProcessModel.IdentityType = ProcessModelIdentityType.SpecificUser;
-                pool.ProcessModel.UserName = username;
-                pool.ProcessModel.Password = userPassword;
+                if (!string.IsNullOrEmpty(userPassword))
+                {
+                    pool.ProcessModel.IdentityType = ProcessModelIdentityType.SpecificUser;
+                    pool.ProcessModel.UserName = username;
+                    pool.ProcessModel.Password = userPassword;
+                }
 
                 // A site kept from an earlier start of the role is made again.
                 var existing = serverManager.Sites[name];
@@ -106,6 +119,7 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
 
         public void DeleteSite(string name)
         {
+            lock (ServerManagerLock)
             using (var serverManager = new ServerManager())
             {
                 serverManager.Sites.Remove(GetSite(serverManager, name));
