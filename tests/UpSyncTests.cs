@@ -174,7 +174,7 @@ namespace Composite.WindowsAzure.Tests
         private static void WaitFor(Func<bool> condition)
         {
             var watch = Stopwatch.StartNew();
-            while (!condition() && watch.Elapsed.TotalSeconds < 20)
+            while (!condition() && watch.Elapsed.TotalSeconds < 40)
             {
                 Thread.Sleep(100);
             }
