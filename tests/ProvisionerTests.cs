@@ -49,9 +49,9 @@ namespace Composite.WindowsAzure.Tests
             WriteWebsites("<Websites><Website name=\"site\" storename=\"" + _siteStore + "\"/></Websites>");
         }
 
-        private void WriteConfiguration(string xml)
+        private void WriteConfiguration(string xml, string storeName = null)
         {
-            _store.WebsiteConfigurationStoreProvider(_siteStore).SaveXDocument(XDocument.Parse(xml), WebsiteSetting.WEBSITE_CONFIGFILE);
+            _store.WebsiteConfigurationStoreProvider(storeName ?? _siteStore).SaveXDocument(XDocument.Parse(xml), WebsiteSetting.WEBSITE_CONFIGFILE);
         }
 
         private void WriteWebsites(string xml)
@@ -136,9 +136,8 @@ namespace Composite.WindowsAzure.Tests
             foreach (var name in names)
             {
                 Upload(_store.WebsiteStoreProvider(_siteStore + name), "index.html", name);
-                _store.WebsiteConfigurationStoreProvider(_siteStore + name).SaveXDocument(XDocument.Parse(
-                    "<Configuration><Runtime writeback=\"false\" websiteType=\"plain\"/><Bindings><Binding hostname=\"" + name + ".example\" port=\"80\"/></Bindings></Configuration>"),
-                    WebsiteSetting.WEBSITE_CONFIGFILE);
+                WriteConfiguration("<Configuration><Runtime writeback=\"false\" websiteType=\"plain\"/><Bindings><Binding hostname=\""
+                    + name + ".example\" port=\"80\"/></Bindings></Configuration>", _siteStore + name);
             }
             WriteWebsites("<Websites>" + string.Concat(names.Select(n => "<Website name=\"" + n + "\" storename=\"" + _siteStore + n + "\"/>")) + "</Websites>");
 
