@@ -119,6 +119,16 @@ namespace Composite.WindowsAzure.Tests
         /// Writes the role's ServiceConfiguration file from the test's settings and points the
         /// stand-in fabric at it.
         /// </summary>
+        [Fact]
+        public void EmptyOrMissingOptionalSettingsTakeTheirDefaults()
+        {
+            _storage.Settings[CompositeAzureSettings.WEBROLE_MANAGER_SLEEP_TIMER] = "";
+            Host();
+            var settings = new CompositeAzureSettings(new AzureServiceConfigurationSettingsProvider());
+            Assert.Equal(5000, settings.WebRoleManagerSleepTimeInMilliseconds);
+            Assert.Null(settings.RootAdminEmail);
+        }
+
         private void Host(int instances = 1, int instance = 0)
         {
             XNamespace ns = "http://schemas.microsoft.com/ServiceHosting/2008/10/ServiceConfiguration";

@@ -118,26 +118,45 @@ namespace Composite.WindowsAzure.Tests
         }
 
         [Fact]
-        public void DownSync_traces_a_failing_download_and_syncs_the_rest()
+        public void DownSync_reports_failing_downloads_and_syncs_the_rest()
         {
             var access = _store.WebsiteStoreProvider(_t.ContainerName);
             var v = Guid.NewGuid().ToString();
             Put(access, "gone.txt", "gone " + v);
             Put(access, "sub\\stays.txt", "stays " + v);
             var dir = _t.Folder("not-yet");
+            // The store takes a name too long for the local disk.
+            var tooLong = new string('x', 300) + ".txt";
+            Put(access, tooLong, "too long " + v);
             var log = new StringWriter();
             var listener = new TextWriterTraceListener(log);
             // The blob is removed after the plan is made, so its download fails.
             var updater = new Updater { OnStarted = () => access.DeleteFile("gone.txt") };
 
             Trace.Listeners.Add(listener);
-            DownSyncController.StartDownSyncAsync(Sync(access, dir, true), updater).Wait();
+            var info = DownSyncController.StartDownSyncAsync(Sync(access, dir, true), updater).Result;
             Trace.Listeners.Remove(listener);
 
             Assert.Equal("stays " + v, Read(dir, "sub/stays.txt"));
             Assert.Null(Read(dir, "gone.txt"));
             Assert.Equal(1, updater.Downloaded);
             Assert.Contains("DownloadFile 'gone.txt'", log.ToString());
+            Assert.Equal(new[] { "gone.txt", tooLong }, info.FailedDownloads.OrderBy(p => p));
+        }
+
+        [Fact]
+        public void DownSync_fetches_again_once_the_cache_folder_is_made_anew()
+        {
+            var access = _store.WebsiteStoreProvider(_t.ContainerName);
+            var v = Guid.NewGuid().ToString();
+            Put(access, "c.txt", v);
+            DownSyncController.StartDownSyncAsync(Sync(access, _t.Folder("one"), true), new Updater()).Wait();
+
+            _t.DirectoryManager.TempDirectory.Delete(true);
+            _t.DirectoryManager.TempDirectory.Create();
+            DownSyncCache.ClearSynchronizationInfo();
+            DownSyncController.StartDownSyncAsync(Sync(access, _t.Folder("two"), true), new Updater()).Wait();
+            Assert.Equal(v, Read(_t.Folder("two"), "c.txt"));
         }
 
         [Fact]
@@ -155,8 +174,13 @@ namespace Composite.WindowsAzure.Tests
             Assert.Equal("b", Get(target, "d\\b.txt"));
             Assert.True(target.HasFile("only-target.txt"));
 
-            source.CopyToAsync(target, target.FindDifferencesAsync(source).Result).Wait();
+            // A changed file is fetched as the source has it.
+            Put(source, "a.txt", "a2");
+            var differences = target.FindDifferencesAsync(source).Result;
+            Assert.Equal(source.GetFileProfile("a.txt").ContentMD5, differences.FileUpdates.Single().ContentMD5);
+            source.CopyToAsync(target, differences).Wait();
             Assert.False(target.HasFile("only-target.txt"));
+            Assert.Equal("a2", Get(target, "a.txt"));
 
             var dir = _t.Folder("copy");
             var disk = new FileSystemAccess(dir);
@@ -167,7 +191,7 @@ namespace Composite.WindowsAzure.Tests
             Write(dir, "a.txt", "changed");
             source.CopyToAsync(disk, null, true).Wait();
             Assert.Null(Read(dir, "e/only-disk.txt"));
-            Assert.Equal("a", Read(dir, "a.txt"));
+            Assert.Equal("a2", Read(dir, "a.txt"));
         }
 
         [Fact]
@@ -183,11 +207,22 @@ namespace Composite.WindowsAzure.Tests
 
             Put(access, "dir\\x.txt", "x");
             Put(access, "dir\\sub\\y.txt", "y");
+            Put(access, "dirx\\z.txt", "z");
             access.RenameDirectory("dir", "moved");
-            Assert.Equal(new[] { "f\\two.txt", "moved\\sub\\y.txt", "moved\\x.txt" }, access.GetAllFileProfiles().Select(p => p.Path).OrderBy(p => p, StringComparer.Ordinal));
+            Assert.Equal(new[] { "dirx\\z.txt", "f\\two.txt", "moved\\sub\\y.txt", "moved\\x.txt" }, access.GetAllFileProfiles().Select(p => p.Path).OrderBy(p => p, StringComparer.Ordinal));
             Assert.Equal("y", Get(access, "moved\\sub\\y.txt"));
             access.DeleteDirectory("moved");
-            Assert.Equal(new[] { "f\\two.txt" }, access.GetAllFileProfiles().Select(p => p.Path));
+            access.DeleteDirectory("dir");
+            Assert.Equal(new[] { "dirx\\z.txt", "f\\two.txt" }, access.GetAllFileProfiles().Select(p => p.Path).OrderBy(p => p, StringComparer.Ordinal));
+            Assert.Contains("z.txt", access.GetSubBlobAccesses().SelectMany(a => a.GetAllFileProfiles()).Select(p => p.Path));
+
+            // A blob put together from blocks has no MD5; it is uploaded again, through the
+            // system's temp folder when the store has none.
+            var bare = new AzureBlobStoreAccess(_store, TestStorage.UniqueName("bare"), null);
+            var blocks = bare.GetBlobReference("b.txt");
+            blocks.PutBlock("AAAA", new MemoryStream(Encoding.UTF8.GetBytes("b")), null);
+            blocks.PutBlockList(new[] { "AAAA" });
+            Assert.NotNull(bare.GetAllFileProfiles().Single().ContentMD5);
 
             access.Touch("f\\two.txt", false).Wait();
             var blob = access.GetBlobReference("f\\two.txt");
@@ -208,6 +243,11 @@ namespace Composite.WindowsAzure.Tests
 
             Assert.True(config.TryAcquireLease("UpdateLock.txt", TimeSpan.FromSeconds(15), out var leaseId));
             Assert.False(config.TryAcquireLease("UpdateLock.txt", TimeSpan.FromSeconds(15), out leaseId));
+            // Without the lease, uploads fail and say so.
+            Assert.ThrowsAny<Exception>(() => config.UploadFile("UpdateLock.txt", () => new MemoryStream()));
+            Assert.ThrowsAny<Exception>(() => config.UploadFileAsync("UpdateLock.txt", () => new MemoryStream()).Wait());
+            Assert.True(bare.TryAcquireLease("b.txt", TimeSpan.FromSeconds(15), out leaseId));
+            Assert.ThrowsAny<Exception>(() => bare.UploadFile("b.txt", () => new MemoryStream()));
 
             using (var locked = new AzureBlobStoreAccessLock(access))
             {
@@ -287,10 +327,13 @@ namespace Composite.WindowsAzure.Tests
 
             new ZipArchive(new MemoryStream(Zip("pkg/index.html", "pkg/css/a.css"))).UnZipToStoreAsync(withTop).Wait();
             new ZipArchive(new MemoryStream(Zip("index.html", "css/a.css", "js/b.js"))).UnZipToStoreAsync(withoutTop).Wait();
+            var mixed = _store.GetStoreAccess(_t.ContainerName, "mixed");
+            new ZipArchive(new MemoryStream(Zip("pkg/index.html", "readme.txt"))).UnZipToStoreAsync(mixed).Wait();
 
             Assert.Equal(new[] { "css\\a.css", "index.html" }, withTop.GetAllFileProfiles().Select(p => p.Path).OrderBy(p => p));
             Assert.Equal("pkg/css/a.css", Get(withTop, "css\\a.css"));
             Assert.Equal(new[] { "css\\a.css", "index.html", "js\\b.js" }, withoutTop.GetAllFileProfiles().Select(p => p.Path).OrderBy(p => p));
+            Assert.Equal(new[] { "pkg\\index.html", "readme.txt" }, mixed.GetAllFileProfiles().Select(p => p.Path).OrderBy(p => p));
         }
 
         [Fact]
@@ -300,6 +343,8 @@ namespace Composite.WindowsAzure.Tests
             var zipFile = Path.Combine(_t.Root.FullName, "p.zip");
             File.WriteAllBytes(zipFile, bytes);
             var dir = _t.Folder("parallel");
+            // A longer file already there is replaced whole.
+            Write(dir, "index.html", "an older and longer index.html");
             using (var zip = new ParallelZipArchive(zipFile))
             {
                 zip.ExtractToDictionary(dir.FullName);
@@ -307,6 +352,18 @@ namespace Composite.WindowsAzure.Tests
             Assert.Equal("css/a.css", Read(dir, "css/a.css"));
             Assert.Equal("index.html", Read(dir, "index.html"));
             Assert.False(File.Exists(Path.Combine(_t.Root.FullName, "outside.txt")));
+
+            var fromStream = _t.Folder("stream");
+            var blocked = _t.Folder("blocked");
+            Directory.CreateDirectory(Path.Combine(blocked.FullName, "index.html"));
+            using (var zip = new ParallelZipArchive(new MemoryStream(bytes)))
+            {
+                zip.ExtractToDictionary(fromStream.FullName);
+                // An entry that can't be written fails the extraction, once the others are done.
+                Assert.Throws<AggregateException>(() => Task.Run(() => zip.ExtractToDictionary(blocked.FullName)).Wait(TimeSpan.FromSeconds(20)));
+            }
+            Assert.Equal("index.html", Read(fromStream, "index.html"));
+            Assert.Equal("css/a.css", Read(blocked, "css/a.css"));
 
             bytes = Zip("index.html", "css/a.css");
             var free = new TcpListener(IPAddress.Loopback, 0);

@@ -8,6 +8,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Composite.WindowsAzure.Store;
 using Composite.WindowsAzure.Store.UpSync;
+using Composite.WindowsAzure.Store.UpSync.Internals;
+using Composite.WindowsAzure.Store.UpSync.Internals.Manipulations;
 using Composite.WindowsAzure.WebRole.Store;
 using Xunit;
 
@@ -108,6 +110,27 @@ namespace Composite.WindowsAzure.Tests
                 UpSyncController.Deactivate(folder);
             }
             Assert.Equal("held\\x.txt|hot\\h.txt", StorePaths(access));
+        }
+
+        [Fact]
+        public void RenamesBackAndFlushedHoldsLeaveOneManipulationPerPath()
+        {
+            // A file renamed and renamed back is found at its first name again.
+            var renames = new RenameManager();
+            renames.RegisterRenaming("a", "b", false, null);
+            renames.RegisterRenaming("b", "a", false, null);
+            var resolve = Task.Run(() => renames.ApplySourcePathRenames("a"));
+            Assert.True(resolve.Wait(TimeSpan.FromSeconds(5)));
+            Assert.Equal("a", resolve.Result);
+
+            // On a flush, a held upload gives way to a newer delete of the same path.
+            var damper = new UpSyncDamperManager(new[] { new SlidingWindowSyncDamperRule("*.txt", Never, Never) });
+            var held = new List<IStoreManipulation> { new StoreFileUpload("x.txt", "x.txt") };
+            damper.ApplyDamperRules(held, false);
+            Assert.Empty(held);
+            var flushed = new List<IStoreManipulation> { new StoreFileDelete("x.txt") };
+            damper.ApplyDamperRules(flushed, true);
+            Assert.IsType<StoreFileDelete>(flushed.Single());
         }
 
         [Fact]

@@ -125,6 +125,34 @@ namespace Composite.WindowsAzure.Tests
         }
 
         [Fact]
+        public void ChangeSetStaysActiveUntilReleasedAndTracesNoPassword()
+        {
+            var storeA = NewSiteStore(Config.Replace("</Configuration>", "<Ftp password=\"ftp-secret\"/></Configuration>"));
+            var configStore = _store.WebsiteConfigurationStoreProvider(storeA);
+            var log = new System.IO.StringWriter();
+            var listener = new System.Diagnostics.TextWriterTraceListener(log);
+            System.Diagnostics.Trace.Listeners.Add(listener);
+            var site = new WebsiteSetting("a", storeA, configStore);
+            System.Diagnostics.Trace.Listeners.Remove(listener);
+            Assert.Equal("ftp-secret", site.Ftp.Password);
+            Assert.Contains("a.example", log.ToString());
+            Assert.DoesNotContain("ftp-secret", log.ToString());
+
+            configStore.SaveXDocument(XDocument.Parse(Config.Replace("a.example", "b.example")), WebsiteSetting.WEBSITE_CONFIGFILE);
+            Assert.True(site.IsChanged(configStore));
+            var changeSet = site.GetChangeSet(configStore);
+            Assert.True(changeSet.IsChanged);
+            Assert.Same(changeSet, site.GetChangeSet(configStore));
+            site.ReleaseChangeSet(changeSet);
+            Assert.Equal("b.example", site.Bindings.Single().Hostname);
+            Assert.False(site.IsChanged(configStore));
+
+            var plain = new WebsiteSetting();
+            plain.FromXDocument(XDocument.Parse(Config));
+            Assert.Equal("a.example", plain.Bindings.Single().Hostname);
+        }
+
+        [Fact]
         public void TouchedLastSynchronizedIsReportedOnce()
         {
             var check = Watch(out var controller);

@@ -38,7 +38,7 @@ namespace Composite.WindowsAzure.Compression
 
     /// <summary>
     /// Extracts archive entries concurrently, with each worker reading through its own ZipArchive
-    /// opened from the file path.
+    /// opened from the file path, or through the one archive when made from a stream.
     /// </summary>
     public class ParallelZipArchive : IDisposable
     {
@@ -78,6 +78,7 @@ namespace Composite.WindowsAzure.Compression
             // free.
             var parallelism = 10;
             Semaphore parallelLimit = new Semaphore(parallelism, parallelism);
+            var errors = new ConcurrentQueue<Exception>();
 
             foreach (var entry in zip.Entries.Where(e => e.Name != String.Empty))
             {
@@ -86,10 +87,11 @@ namespace Composite.WindowsAzure.Compression
 
                 ZipArchive slave = null;
                 // A ZipArchive does not allow concurrent use, so each running entry gets its own
-                // reader, either a reused one or a new one.
+                // reader, either a reused one or a new one. Without a path the entries are read
+                // from the one archive; workers read their entry before returning, on this thread.
                 if (FreeReaders.Count == 0)
                 {
-                    slave = ZipFile.OpenRead(path);
+                    slave = path == null ? zip : ZipFile.OpenRead(path);
                 }
                 else
                     FreeReaders.TryDequeue(out slave);
@@ -97,8 +99,9 @@ namespace Composite.WindowsAzure.Compression
                 worker(slave, entry.FullName, dirpath).ContinueWith(t =>
                 {
                     // Returns the reader to the pool before freeing the slot, so the next entry
-                    // can pick it up.
-                    FreeReaders.Enqueue(t.Result);
+                    // can pick it up; a failed entry is kept to be thrown at the end.
+                    if (t.IsFaulted) errors.Enqueue(t.Exception.InnerException);
+                    FreeReaders.Enqueue(slave);
                     parallelLimit.Release();
                 });
             }
@@ -107,6 +110,9 @@ namespace Composite.WindowsAzure.Compression
             // slot, so this waits for all extractions to finish.
             while (parallelism-- > 0)
                 parallelLimit.WaitOne();
+            parallelLimit.Dispose();
+
+            if (errors.Any()) throw new AggregateException(errors);
         }
 
         async Task<ZipArchive> worker(ZipArchive archive, string entryname, string path)
@@ -144,19 +150,21 @@ namespace Composite.WindowsAzure.Compression
                 FileInfo fi = new FileInfo(targetPath);
                 // Creates any missing parent directories before the file is opened.
                 fi.Directory.Create();
-                using (FileStream fp = fi.OpenWrite())
+                using (FileStream fp = fi.Create())
                 {
                     await t.Item2.CopyToAsync(fp);
                 }
             }
             catch (Exception x)
             {
+                throw new IOException(string.Format("Failed to extract '{0}'", t.Item1), x);
             }
 
         }
 
         public void Dispose()
         {
+            foreach (var reader in FreeReaders) reader.Dispose();
             zip.Dispose();
         }
     }

@@ -58,7 +58,7 @@ namespace Composite.WindowsAzure.Configuration
 
         /// <summary>
         /// The returned Lazy throws ArgumentNullException on first access when the value is missing
-        /// or empty, and Lazy caches that exception for later reads.
+        /// or empty and acceptnull is not set, and Lazy caches that exception for later reads.
         /// </summary>
         private Lazy<object> CreateLazy(string settingname, string defaultvalue = null, bool acceptnull = false)
         {
@@ -68,7 +68,7 @@ namespace Composite.WindowsAzure.Configuration
                 var result = GetValue(settingname, defaultvalue);
 
 
-                if (string.IsNullOrEmpty(result))
+                if (string.IsNullOrEmpty(result) && !acceptnull)
                 {
                     Trace.TraceError("No Default value for the setting {0}, please create a new deployment with this setting specified.",
                                                 settingname);
@@ -202,9 +202,8 @@ namespace Composite.WindowsAzure.Configuration
 
             // Fallback to default
             setting = defaultValue();
-            // Warns only when a non-null default is used; the first check skips the lock on the
-            // common path, and Add decides who traces.
-            if (setting != null && _missingSettings.Contains(settingName) == false)
+            // Warns only when a non-null default is used; Add, under the lock, decides who traces.
+            if (setting != null)
             {
                 var success = false;
                 lock (_missingSettings)
@@ -232,10 +231,10 @@ namespace Composite.WindowsAzure.Configuration
         private int GetIntValue(string settingName, int defaultValue)
         {
             // The default is passed as a method group, so it is formatted only when the setting is
-            // missing. int.Parse throws on non-numeric text.
+            // missing. int.Parse throws on non-numeric text; an empty value falls back to the default.
             var setting = GetValue(settingName, defaultValue.ToString);
 
-            return int.Parse(setting);
+            return string.IsNullOrEmpty(setting) ? defaultValue : int.Parse(setting);
         }
 
     }

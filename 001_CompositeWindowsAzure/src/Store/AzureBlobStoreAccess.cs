@@ -86,16 +86,16 @@ namespace Composite.WindowsAzure.Store
 
                     // Without a difference set every file is copied; with one, only inserts and
                     // updates are copied and deletes are applied separately.
-                    var copies = differenceSet == null
+                    var copies = (differenceSet == null
                         ? GetAllFileProfiles().Select(p => p.Path)
-                        : differenceSet.FileInserts.Concat(differenceSet.FileUpdates).Select(i => i.Path);
+                        : differenceSet.FileInserts.Concat(differenceSet.FileUpdates).Select(i => i.Path)).ToList();
+                    // The total is known before the first copy starts.
+                    blobsTotal = copies.Count;
 
                     foreach (var profile in copies)
                     {
                         var newpath = access.GetBlobReference(profile);
                         var oldpath = GetBlobReference(profile);
-                        // The total is counted while posting, so it grows as copies run.
-                        blobsTotal++;
                         copyblock.Post(new Tuple<CloudBlockBlob, CloudBlockBlob>(oldpath, newpath));
                     }
 
@@ -193,7 +193,7 @@ namespace Composite.WindowsAzure.Store
             // Each top-level virtual directory under the base folder becomes its own store access,
             // rooted at that directory.
             return _container.ListBlobs(_blobBaseFolder, false, BlobListingDetails.None, null, null).OfType<CloudBlobDirectory>()
-                .Select(l => new AzureBlobStoreAccess(_store, _container.Name, _tempFolder, Path.GetDirectoryName(l.Uri.AbsoluteUri).Replace('\\', '/')));
+                .Select(l => new AzureBlobStoreAccess(_store, _container.Name, _tempFolder, l.Prefix));
         }
 
         public void UploadFile(string storePath, Func<Stream> streamProvider, string leaseid = null)
@@ -216,6 +216,7 @@ namespace Composite.WindowsAzure.Store
                     catch (Exception) //most likely a lease failure
                     {
                         MessageQueue?.Enqueue(string.Format("Failed uploading '{0}'", storePath));
+                        throw;
                     }
                 }
                 else
@@ -234,9 +235,13 @@ namespace Composite.WindowsAzure.Store
                         catch (Exception)
                         {
                             MessageQueue?.Enqueue(string.Format("Failed uploading '{0}'", storePath));
+                            throw;
                         }
-                        // The temp copy is removed whether or not the upload succeeded.
-                        File.Delete(tempPath);
+                        finally
+                        {
+                            // The temp copy is removed whether or not the upload succeeded.
+                            File.Delete(tempPath);
+                        }
                     }
                 }
             }
@@ -450,9 +455,8 @@ namespace Composite.WindowsAzure.Store
 
         private IEnumerable<CloudBlockBlob> GetBlobsForStoreDirectory(string storeDirectoryPath)
         {
-            // The directory path is used as a plain name prefix, so it also matches sibling names
-            // that start with the same text.
-            var fullBlobsFolder = string.Format("{0}{1}", _blobBaseFolder, storeDirectoryPath.Replace("\\", "/"));
+            // The prefix ends with '/', so sibling names that start with the same text don't match.
+            var fullBlobsFolder = string.Format("{0}{1}/", _blobBaseFolder, storeDirectoryPath.Replace("\\", "/").TrimEnd('/'));
             return _container.ListBlobs(fullBlobsFolder, true).OfType<CloudBlockBlob>();
         }
 
@@ -479,11 +483,12 @@ namespace Composite.WindowsAzure.Store
             try
             {
                 blob.FetchAttributes();
-                // After re-uploading, the profile is fetched again so it carries the new checksum.
+                // After re-uploading, the attributes are fetched again so the profile carries the new
+                // checksum, or none if the repair failed.
                 if (string.IsNullOrEmpty(blob.Properties.ContentMD5))
                 {
                     FixMissingMD5(storePath);
-                    return GetFileProfile(storePath);
+                    blob.FetchAttributes();
                 }
                 return new FileProfile(storePath, blob.Properties.ContentMD5, blob.Properties.Length,
                     blob.Properties.LastModified, blob.Properties.ETag);
@@ -514,8 +519,9 @@ namespace Composite.WindowsAzure.Store
                     var task = blob.BeginUploadFromStream(stream, null, new BlobRequestOptions
                         {RetryPolicy = new LinearRetry(TimeSpan.FromMilliseconds(100), 3), StoreBlobContentMD5 = true},
                         null, null, null);
-                    // The stream is disposed once the upload ends, whether it succeeded or failed.
-                    return Task.Factory.FromAsync(task, blob.EndUploadFromStream).ContinueWith(t => stream.Dispose());
+                    // The stream is disposed once the upload ends, whether it succeeded or failed, and
+                    // the upload's own outcome is returned.
+                    return Task.Factory.FromAsync(task, blob.EndUploadFromStream).ContinueWith(t => { stream.Dispose(); return t; }).Unwrap();
                 }
                 catch (Exception)
                 {
@@ -535,9 +541,9 @@ namespace Composite.WindowsAzure.Store
                 "The file '{0}' do not have a ContentMD5, Downloading and uploading the file again",
                 storepath);
 
-            // This needs a temp folder; the file is spooled to disk so the re-upload can compute a
-            // fresh MD5.
-            var path = Path.Combine(_tempFolder.FullName, Path.GetRandomFileName());
+            // The file is spooled to disk, to the system's temp folder when the store has none, so
+            // the re-upload can compute a fresh MD5.
+            var path = Path.Combine(_tempFolder?.FullName ?? Path.GetTempPath(), Path.GetRandomFileName());
 
             using (var fileStream = new FileStream(path, FileMode.Create, FileAccess.Write))
                 using (var stream = GetFileStreamProvider(storepath, false)())

@@ -48,7 +48,7 @@ namespace Composite.WindowsAzure.Store
 
         public void AddMessage(string message)
         {
-            // The message becomes visible to readers only 60 seconds after it is added.
+            // The message lives 60 seconds: readers only peek, so it is never deleted otherwise.
             _queue.AddMessage(new CloudQueueMessage(message), TimeSpan.FromSeconds(60));
         }
     }

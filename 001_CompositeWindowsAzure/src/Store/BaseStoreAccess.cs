@@ -88,10 +88,10 @@ namespace Composite.WindowsAzure.Store
                     allFilesInRemoteStore.Where(f => !allFilesInLocalStore.Any(g => g.Path == f.Path));
 
                 // A file counts as changed only when its path exists on both sides and the content
-                // hashes differ; the local profile is the one recorded.
+                // hashes differ; the remote profile, the version to fetch, is the one recorded.
                 var changed =
-                    allFilesInLocalStore.Where(
-                        f => allFilesInRemoteStore.Any(g => f.Path == g.Path && f.ContentMD5 != g.ContentMD5));
+                    allFilesInRemoteStore.Where(
+                        f => allFilesInLocalStore.Any(g => f.Path == g.Path && f.ContentMD5 != g.ContentMD5));
 
                 var info = new DownSyncInfo
                     { 

@@ -38,12 +38,12 @@ namespace Composite.WindowsAzure.Store
             // check if all items are in a subdirectory. If so, we need to remove it when writing to the storeAccess.
             var dirs =
                 entries.Select(f => f.FullName.Split('/'))
-                .Where(a => a.Length > 0 && !a[0].Contains('.'))
+                .Where(a => a.Length > 1 && !a[0].Contains('.'))
                 .GroupBy(a => a[0])
                 .ToList();
 
             string directoryPrefix = "";
-            if (dirs.Count == 1)
+            if (dirs.Count == 1 && dirs[0].Count() == entries.Length)
             {
                 string directoryName = dirs.First().Key;
                 directoryPrefix = directoryName + "/";
@@ -92,11 +92,11 @@ namespace Composite.WindowsAzure.Store
         /// <summary>
         /// Unzip the contents of a files to a storeAccess
         /// </summary>
-        public static Task UnZipToStoreAsync(this FileInfo zipFile, IStoreAccess storeAccess, IProgressReporter progressReporter = null, ExecutionDataflowBlockOptions options = null)
+        public static async Task UnZipToStoreAsync(this FileInfo zipFile, IStoreAccess storeAccess, IProgressReporter progressReporter = null, ExecutionDataflowBlockOptions options = null)
         {
-            // The archive is opened here and not disposed here.
-            var zip = ZipFile.OpenRead(zipFile.FullName);
-            return UnZipToStoreAsync(zip, storeAccess, progressReporter, options);
+            // The archive is opened here and disposed once its entries are uploaded.
+            using (var zip = ZipFile.OpenRead(zipFile.FullName))
+                await UnZipToStoreAsync(zip, storeAccess, progressReporter, options);
         }
 
         public static void SaveXDocument(this IStoreAccess storeAccess, XDocument document, string storePath, string leaseid = null)

@@ -34,11 +34,10 @@ namespace System
         /// </summary>
         public static Task ExtractToDirectoryAsync(this Uri uri, DirectoryInfo directory)
         {
-            // A new client is created per call and never disposed; the returned task owns the only
-            // reference.
+            // A new client is created per call and disposed once the extraction has ended.
             var client = new HttpClient();
 
-            return client.ExtractToDirectoryAsync(uri, directory);
+            return client.ExtractToDirectoryAsync(uri, directory).ContinueWith(t => { client.Dispose(); return t; }).Unwrap();
         }
     }
 }

@@ -121,8 +121,9 @@ namespace Composite.WindowsAzure.Store.DownSync
         /// </summary>
         public static void ClearSynchronizationInfo()
         {
-            // Only the locks are dropped; the cached file map is left as it is.
+            // The cached file map goes too, as its files went with the directory.
             _downloadLocks.Clear();
+            _files.Clear();
         }
     }
 }

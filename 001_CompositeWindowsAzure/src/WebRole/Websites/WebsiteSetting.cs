@@ -115,6 +115,7 @@ namespace Composite.WindowsAzure.WebRole.Websites
             this.WebsiteType = DEFAULT_WEBSITE_TYPE;
             this.WriteBackToStore = DEFAULT_WRITEBACK_SETTING;
             this.DownSyncMode = DEFAULT_DOWNSYNC_MODE;            
+            this.Bindings = new List<WebsiteBinding>();
         }
 
 
@@ -168,11 +169,11 @@ namespace Composite.WindowsAzure.WebRole.Websites
         /// <returns>True if an update/change has occured, false otherwise</returns>
         public bool IsChanged(IStoreAccess storeAccess)
         {
-            // Taking a change set marks it active, so it must be released here, or later
-            // GetChangeSet calls keep returning it.
+            // Taking a change set marks it active. An unchanged one is released here; a changed one
+            // stays active, so the next GetChangeSet returns it for the caller to apply and release.
             var changeSet = this.GetChangeSet(storeAccess);
             var result = changeSet.IsChanged;
-            ReleaseChangeSet(changeSet);
+            if (!result) ReleaseChangeSet(changeSet);
             return result;
         }
 
@@ -183,7 +184,7 @@ namespace Composite.WindowsAzure.WebRole.Websites
         /// <value>
         ///   <c>true</c> if this instance is updating; otherwise, <c>false</c>.
         /// </value>
-        public bool IsUpdating { get { return this.Completion != null && this.Completion.Status == TaskStatus.Running; } }
+        public bool IsUpdating { get { return this.Completion != null && !this.Completion.IsCompleted; } }
 
         /// <summary>
         /// Gets or sets the completion task that can be used to await changes being released (an event mechanism :( )
@@ -362,7 +363,10 @@ namespace Composite.WindowsAzure.WebRole.Websites
 
         public void FromXDocument(XDocument document)
         {
-            Trace.TraceInformation("Loaded the following config file: {0}", document);
+            // Traced without the FTP password.
+            var traced = new XDocument(document);
+            traced.Root.Element(FtpName)?.SetAttributeValue(Ftp_PasswordAttribute, null);
+            Trace.TraceInformation("Loaded the following config file: {0}", traced);
 
             var bindingsElm = document.Root.Element("Bindings");
             var runtimeElm = document.Root.Element(runtimeName);

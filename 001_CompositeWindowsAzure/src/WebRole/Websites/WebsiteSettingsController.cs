@@ -174,9 +174,8 @@ namespace Composite.WindowsAzure.WebRole.Websites
 
         private static bool ValidateLocalPath(WebsiteSetting site, IEnumerable<WebsiteSetting> websiteSettings)
         {
-            // Names are compared ordinally and case-sensitively here, while FindWebsiteConfigDiffs
-            // matches names ignoring case.
-            if (String.IsNullOrEmpty(site.Name) || websiteSettings.Any(k => k.Name == site.Name))
+            // Names are compared ignoring case, as FindWebsiteConfigDiffs matches them.
+            if (String.IsNullOrEmpty(site.Name) || websiteSettings.Any(k => k.Name.Equals(site.Name, StringComparison.InvariantCultureIgnoreCase)))
             {
                 Trace.TraceError("Composite.WindowsAzure.WebRole.WebsiteSettings.WebsiteSettingsManager_ValidateLocalPath : FAILED. Did you specify a site.name that was already taken?");
                 return false;
@@ -295,9 +294,10 @@ namespace Composite.WindowsAzure.WebRole.Websites
                 // the configured interval applies the change now. The other instances postpone it.
                 var lockAqquired = site.TryGetRollingUpdateLease(websiteConfigurationStore as IStoreAccessWithLease, _settings.WebRoleManagerRollingUpdateIntervalInSeconds);
 
+                // A postponed changeset comes back on the next check, so the flag is set anew.
+                changeset.MissingRequiredUpdateLease = !lockAqquired;
                 if (!lockAqquired)
                 {
-                    changeset.MissingRequiredUpdateLease = true;
                     Trace.TraceWarning("Website '{0}' update postponed - failed to acquire an update lease.", site.Name);
                 }
             }

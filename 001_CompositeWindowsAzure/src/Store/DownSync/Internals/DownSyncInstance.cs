@@ -93,7 +93,7 @@ namespace Composite.WindowsAzure.Store.DownSync.Internals
                             int triesLeft = 10;
                             // Only TimeoutException is retried; any other exception leaves the
                             // loop and lands in the outer catch. After 10 timeouts the loop ends
-                            // without a file and the copy below fails.
+                            // without a file and the copy below throws.
                             while (triesLeft > 0)
                             {
                                 try
@@ -189,6 +189,8 @@ namespace Composite.WindowsAzure.Store.DownSync.Internals
             downloadBlock.Complete();
             deleteBlock.Complete();
             Task.WaitAll(downloadBlock.Completion, deleteBlock.Completion);
+            downSyncInfo.FailedDownloads = _failedDownloads.ToList();
+            downSyncInfo.FailedDeletes = _failedDeletes.ToList();
             return downSyncInfo;
         }
 
@@ -235,8 +237,7 @@ namespace Composite.WindowsAzure.Store.DownSync.Internals
                             a.localFile.ContentMD5 != a.remoteFile.ContentMD5)
                 .Select(a =>a.remoteFile);
 
-            // Failed lists are snapshots taken before this pass runs, so they show earlier
-            // failures of this instance only.
+            // Failed lists are taken again in DoDownSync once this pass has run.
             var downsyncInfo = new DownSyncInfo
             {
                 FileInserts = inserts.Select(FileDownloadInfo.FromProfile).ToList(),
@@ -260,8 +261,7 @@ namespace Composite.WindowsAzure.Store.DownSync.Internals
         }
 
         /// <summary>
-        /// Errors are only traced, so DownloadFile still counts the file as downloaded when this
-        /// copy fails.
+        /// Errors are traced and thrown, so DownloadFile records the file as failed.
         /// </summary>
         private void CopyTempToSyncToDirectory(string path, string tempPath, DateTimeOffset lastModified)
         {
@@ -290,7 +290,8 @@ namespace Composite.WindowsAzure.Store.DownSync.Internals
             }
             catch (Exception ex)
             {
-                Trace.TraceError($@"DownSyncInstance CopyTempToSyncToDirectory encountered an error and continued: {ex}.");
+                Trace.TraceError($@"DownSyncInstance CopyTempToSyncToDirectory encountered an error: {ex}.");
+                throw;
             }
 
         }

@@ -51,6 +51,10 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
         /// </summary>
         public string ApplySourcePathRenames(string sourcePath)
         {
+            // Only renames not yet applied, and made no earlier than the one applied last, can move
+            // the path further.
+            var applied = new HashSet<Rename>();
+            long appliedTicks = long.MinValue;
             while (true)
             {
                 List<Rename> snapshot;
@@ -71,6 +75,7 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
                                 sourcePath.Length > rename.OldSourcePath.Length)
                                 )
 
+                        .Where(rename => !applied.Contains(rename) && rename.Ticks >= appliedTicks)
                         .OrderBy(rename => rename.Ticks);
 
 
@@ -82,6 +87,8 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
                 }
 
                 string newSourcePath = targetRename.NewSourcePath + sourcePath.Substring(targetRename.OldSourcePath.Length);
+                applied.Add(targetRename);
+                appliedTicks = targetRename.Ticks;
 
                 // Stops a rename that maps a path onto itself from looping forever.
                 if (newSourcePath == sourcePath) break;

@@ -68,6 +68,9 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
 			foreach (var expiredManipulation in ExpiredDampings(purgeAll))
 			{
 				_dampedManipulations.Remove(expiredManipulation.LatestManipulation.Path); //Remove before inserting to not endlessly hold next buffer
+				// A newer manipulation of the path already in the list replaces the held one, as two
+				// for one path must not run in parallel.
+				if (manipulations.Any(f => f.Path == expiredManipulation.LatestManipulation.Path)) continue;
 				manipulations.Insert(0, expiredManipulation.LatestManipulation); //Insert their changes at the top of the queue
 			}
 		}
