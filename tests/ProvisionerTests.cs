@@ -189,6 +189,24 @@ namespace Composite.WindowsAzure.Tests
         }
 
         [Fact]
+        public void SitesOwnSlidingWindowRuleHoldsItsUploads()
+        {
+            SeedSite("<Runtime writeback=\"true\" websiteType=\"plain\"/>");
+            var website = _store.WebsiteStoreProvider(_siteStore);
+            Upload(website, "App_Data\\CWAW\\DamperRules.xml", "<DamperRules><SlidingWindowSyncDamperRule filePattern='held\\*' "
+                + "maxAgeBeforeUpdate='PT1H' coolDownPeriod='PT1H' mode='up'/></DamperRules>");
+            string folder;
+            StartInstance("Test_IN_0", true, out folder);
+
+            Directory.CreateDirectory(Path.Combine(folder, "held"));
+            File.WriteAllText(Path.Combine(folder, "held", "a.txt"), "held");
+            File.WriteAllText(Path.Combine(folder, "new.txt"), "new");
+
+            WaitFor(() => website.HasFile("new.txt"));
+            Assert.False(website.HasFile("held\\a.txt"));
+        }
+
+        [Fact]
         public void ConfigurationChangesReachTheWebServerAndTheUpSync()
         {
             SeedSite("<Runtime writeback=\"true\" websiteType=\"plain\"/>");

@@ -74,14 +74,13 @@ namespace Composite.WindowsAzure.WebRole.Store
                     yield return rule;
             }
 
-            // The website's own rules are added after the built-in ones. Because of the filter
-            // below, only NoSyncDamperRule entries from the file take effect on upload.
+            // The website's own rules are added after the built-in ones.
             var fileProfile = websiteAccess.GetFileProfile(WEBSITE_LOCATED_DAMPER_RULES_PATH);
             if (fileProfile.Exist)
             {
                 // The file is read lazily on every enumeration, so edits take effect on the next
                 // sync without a restart.
-                foreach (var rule in Deserialize(websiteAccess.GetXDocument(WEBSITE_LOCATED_DAMPER_RULES_PATH), "up").OfType<NoSyncDamperRule>())
+                foreach (var rule in Deserialize(websiteAccess.GetXDocument(WEBSITE_LOCATED_DAMPER_RULES_PATH), "up"))
                 {
                     yield return rule;
                 }
