@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -11,6 +12,7 @@ using Composite.WindowsAzure.Store;
 using Composite.WindowsAzure.Store.UpSync;
 using Composite.WindowsAzure.WebRole;
 using Composite.WindowsAzure.WebRole.Websites;
+using Microsoft.WindowsAzure.Storage;
 using Xunit;
 
 namespace Composite.WindowsAzure.Tests
@@ -204,6 +206,40 @@ namespace Composite.WindowsAzure.Tests
 
             WaitFor(() => website.HasFile("new.txt"));
             Assert.False(website.HasFile("held\\a.txt"));
+        }
+
+        [Fact]
+        public void QuabeFenEndsWhenTheRolesRunFails()
+        {
+            WriteWebsites("<Websites/>");
+            var settings = new DictionarySettings
+            {
+                { "Environment.RoleInstanceId", "Test_IN_0" },
+                { "Environment.WebsitesPath", _storage.Folder("www").FullName },
+                { "Environment.RootPath", _storage.Folder("root").FullName },
+                { CompositeAzureSettings.CONFIG_IIS_MANAGEIISCONFIGURATION, "false" },
+                { CompositeAzureSettings.WEBROLE_MANAGER_SLEEP_TIMER, "1000" },
+            };
+            foreach (var setting in _storage.Settings) settings.Add(setting.Key, setting.Value);
+            var file = Path.Combine(_storage.Root.FullName, "environment.xml");
+            new XElement("Settings", settings.Select(s => new XElement("add", new XAttribute("name", s.Key), new XAttribute("value", s.Value)))).Save(file);
+
+            // Input at its end, as when QuabeFen runs unattended.
+            var start = new ProcessStartInfo("mono", "QuabeFen.exe " + file) { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            using (var process = Process.Start(start))
+            {
+                var ready = new ManualResetEventSlim();
+                process.OutputDataReceived += (sender, e) => { if (e.Data != null && e.Data.Contains("Ready...")) ready.Set(); };
+                process.BeginOutputReadLine();
+                process.StandardInput.Close();
+                Assert.True(ready.Wait(TimeSpan.FromSeconds(40)));
+
+                // The loop dies without its container, and so does the manager built in its place.
+                CloudStorageAccount.DevelopmentStorageAccount.CreateCloudBlobClient().GetContainerReference(_storage.ContainerName).Delete();
+                var exited = process.WaitForExit(60000);
+                if (!exited) process.Kill();
+                Assert.True(exited);
+            }
         }
 
         [Fact]

@@ -157,7 +157,14 @@ namespace Composite.WindowsAzure.QuabeFen
         /// </summary>
         private static void Run(CompositeWebRole compositeWebRole)
         {
-            compositeWebRole.Run();
+            try
+            {
+                compositeWebRole.Run();
+            }
+            catch (Exception e)
+            {
+                Trace.TraceError("The web role stopped on an error: {0}", e);
+            }
 
             _roleStopped = true;
         }
