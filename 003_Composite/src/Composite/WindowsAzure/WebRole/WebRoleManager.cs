@@ -16,6 +16,7 @@ namespace Composite.WindowsAzure.WebRole
         private readonly WebsiteSettingsController _websiteSettings;
         private Lazy<Task> _runner;
         private bool _isInitialized = false;
+        private volatile bool _stopped;
         private readonly IWebRolePlugin[][] _websitePlugins;
         private readonly CompositeAzureSettings _settings;
         public bool SelfHealing = false;
@@ -113,13 +114,13 @@ namespace Composite.WindowsAzure.WebRole
 
         private Task RunnerAsync()
         {
-            // LongRunning gives the endless polling loop its own thread instead of holding a pool
+            // LongRunning gives the polling loop (until Stop) its own thread instead of holding a pool
             // thread.
             return Task.Factory.StartNew(() =>
             {
                 try
                 {
-                    while (true)
+                    while (!_stopped)
                     {
                         // Print UpSync queue lengths
                         foreach (var q in UpSyncController.GetQueueLengths().Where(q=>q.Value>0))
@@ -183,6 +184,7 @@ namespace Composite.WindowsAzure.WebRole
         internal void Stop()
         {
             Trace.TraceInformation("Stopping Webrole Manager");
+            _stopped = true;
             _websiteSettings.WebsiteSettingsChecked -= _websiteSettingsManager_WebsiteSettingsChecked;
             // Every plugin is disposed even if an earlier one throws.
             foreach (var plugin in _websitePlugins.SelectMany(s => s).OrderBy(s => s.Priority))
