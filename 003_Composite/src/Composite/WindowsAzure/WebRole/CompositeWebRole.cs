@@ -30,6 +30,7 @@ namespace Composite.WindowsAzure.WebRole
 
         private WebRoleManager _webRoleManager;
         private bool _isReady;
+        private volatile bool _stopping;
 
         public bool SelfHealing = false;
         /// <summary>
@@ -137,17 +138,18 @@ namespace Composite.WindowsAzure.WebRole
             Trace.TraceInformation("Composite.WindowsAzure.WebRole: Ready... ");
             // _isReady becomes true only after the first health check and a 5 second wait, so
             // traffic waits until then.
-            while (true)
+            while (!_stopping)
             {
                 WebsiteManagerHealthCheck();
                 Thread.Sleep(5000);
-                _isReady = true;
+                _isReady = !_stopping;
             }
         }
 
         public override void OnStop()
         {
             Trace.TraceInformation("CompositeWebRole.OnStop() running");
+            _stopping = true;
             _isReady = false;
             _webRoleManager.Stop();
             base.OnStop();
@@ -174,6 +176,7 @@ namespace Composite.WindowsAzure.WebRole
                 {
                     Thread.Sleep(5000);
                 }
+                if (_stopping) return;
                 Trace.TraceInformation("Creating a new WebRole Manager");
 
                 _lastBreakdown = DateTime.Now;
