@@ -79,14 +79,16 @@ namespace Composite.WindowsAzure.WebRole.Internals
 
 		public void DownsyncEnded(DownSyncInfo end)
 		{
+		    // Locked as a tick is, so a tick never runs alongside the final flush and status.
+		    lock (_queue)
 		    try
 		    {
 		        // The timer is stopped before the final flush so the closing progress write comes
 		        // before the "running" status.
 		        _autoCommitTimer.Stop();
 		        HandleQueue();
-                // Clearing _running stops a tick that is already in progress from re-arming the
-                // timer.
+                // Clearing _running stops a tick that waits on the lock from writing or re-arming
+                // the timer.
                 _running = false;
 
                 Tracer.Dispose();
@@ -149,6 +151,7 @@ namespace Composite.WindowsAzure.WebRole.Internals
 
 		public void Updating_UpdatingWebsite(object sender, ElapsedEventArgs arg)
 		{
+			lock (_queue)
 			try
 			{
 			    if (_running)
