@@ -17,10 +17,9 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
                 // Takes the numeric suffix after the last underscore in the instance id, so
                 // "WebRole_IN_2" gives 2. Any id without a numeric suffix throws FormatException.
                 var lowestId = int.Parse(RoleEnvironment.CurrentRoleInstance.Id.Split('_').Last());
-                // Compares only instances of the first role in RoleEnvironment.Roles, so
-                // deployments with several roles depend on their order.
+                // Compares only instances of this instance's own role.
                 var lowestIid =
-                    RoleEnvironment.Roles.First().Value.Instances
+                    RoleEnvironment.CurrentRoleInstance.Role.Instances
                         .Min(i => int.Parse(i.Id.Split('_').Last()));
 
                 return lowestId == lowestIid;
@@ -44,8 +43,8 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
         public int NumberOfInstances {
             get
             {
-                // Counts the instances of the first role only.
-                return RoleEnvironment.Roles.First().Value.Instances.Count;
+                // Counts the instances of this instance's own role only.
+                return RoleEnvironment.CurrentRoleInstance.Role.Instances.Count;
             }
         }
 
