@@ -107,9 +107,9 @@ namespace Composite.WindowsAzure.WebRole
 
             if(!_isInitialized) InitializeManager();
 
-            // Reports whether the loop task is running right after it starts, not whether it stays
+            // Reports whether the loop task has not ended right after it starts, not whether it stays
             // healthy.
-            return _runner.Value.Status == TaskStatus.Running;
+            return !_runner.Value.IsCompleted;
         }
 
         private Task RunnerAsync()
