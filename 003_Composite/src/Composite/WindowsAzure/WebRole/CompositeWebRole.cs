@@ -78,7 +78,7 @@ namespace Composite.WindowsAzure.WebRole
 			var deploymentSettings = new CompositeAzureSettings(settingsProvider);
 			DeploymentSettings = deploymentSettings;
 
-			if (deploymentSettings.DefaultDiagnosticsEnabled)
+			if (deploymentSettings.UseDiagnostics)
 			{
 				var diagnosticsHelper = new DiagnosticsHelper(DeploymentSettings);
 				diagnosticsHelper.SetUpDiagnostics();
