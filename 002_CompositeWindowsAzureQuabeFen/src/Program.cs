@@ -161,7 +161,7 @@ namespace Composite.WindowsAzure.QuabeFen
             {
                 compositeWebRole.Run();
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ThreadAbortException))
             {
                 Trace.TraceError("The web role stopped on an error: {0}", e);
             }
