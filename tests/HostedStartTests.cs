@@ -149,14 +149,24 @@ namespace Composite.WindowsAzure.Tests
 
         /// <summary>
         /// A self-signed certificate whose private key Mono's certmgr keeps with it in the machine's
-        /// store (files under /usr/share/.mono).
+        /// store (files under /usr/share/.mono). certmgr loses the key when its private exponent is a
+        /// byte shorter than the modulus (a few keys in a hundred); such a key is made anew.
         /// </summary>
         private X509Certificate2 AddCertificateToMachineStore()
         {
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=hosted-start-test");
-            Run("openssl", "pkcs12 -export -legacy -in cert.pem -inkey key.pem -out cert.pfx -passout pass:");
-            Run("certmgr", "-add -c -m My cert.pfx");
-            return new X509Certificate2(Path.Combine(_storage.Root.FullName, "cert.pem"));
+            while (true)
+            {
+                Run("openssl", "req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 1 -subj /CN=hosted-start-test");
+                Run("openssl", "pkcs12 -export -legacy -in cert.pem -inkey key.pem -out cert.pfx -passout pass:");
+                Run("certmgr", "-add -c -m My cert.pfx");
+                var certificate = new X509Certificate2(Path.Combine(_storage.Root.FullName, "cert.pem"));
+                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store.Open(OpenFlags.ReadWrite);
+                var keyKept = store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).OfType<X509Certificate2>().Any(c => c.HasPrivateKey);
+                if (!keyKept) store.Remove(certificate);
+                store.Close();
+                if (keyKept) return certificate;
+            }
         }
 
         private void Run(string fileName, string arguments)
