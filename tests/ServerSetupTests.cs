@@ -131,7 +131,7 @@ namespace Composite.WindowsAzure.Tests
         {
             new IisConfigurator().CreateSite("old", "/tmp/old", SslBinding, "user", "secret");
             var storage = new TestStorage();
-            var sample = Path.Combine(WebServerStandIn.RepositoryRoot, "002_CompositeWindowsAzureQuabeFen");
+            var sample = Path.Combine(WebServerStandIn.RepositoryRoot, "QuabeFen");
             var environment = XDocument.Load(Path.Combine(sample, "Environment.sample.xml"));
             foreach (var setting in environment.Root.Elements("add"))
             {
