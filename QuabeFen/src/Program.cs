@@ -111,7 +111,7 @@ namespace Composite.WindowsAzure.QuabeFen
             var roleEnvironment = new ServiceRoleEnvironment(settingsProvider);
 
             // Attached before OnStart so that trace output from startup reaches the console.
-            AttachConsoleTraceListerer();
+            AttachConsoleTraceListener();
 
             var c1AzureWebRole = new CompositeWebRole(settingsProvider, roleEnvironment)
             {
@@ -144,7 +144,7 @@ namespace Composite.WindowsAzure.QuabeFen
         }
 
 
-        private static void AttachConsoleTraceListerer()
+        private static void AttachConsoleTraceListener()
         {
             var consoleTracer = new ConsoleTraceListener { Name = "mainConsoleTracer" };
             Trace.Listeners.Add(consoleTracer);

@@ -22,7 +22,7 @@ namespace Composite.WindowsAzure.QuabeFen
 
 
         private const string Setting_IsThisTheLowestInstance = "Environment.IsThisTheLowestInstance";
-        private bool? _isThisTheLowersInstance;
+        private bool? _isThisTheLowestInstance;
 
         public bool IsThisTheLowestInstance
         {
@@ -31,15 +31,15 @@ namespace Composite.WindowsAzure.QuabeFen
                 // Read once and cached. A missing setting gives false; a present value that is not
                 // "true" or "false" makes bool.Parse throw on every access, because nothing is
                 // cached after the exception.
-                if (_isThisTheLowersInstance == null)
+                if (_isThisTheLowestInstance == null)
                 {
                     string settingValue;
-                    _isThisTheLowersInstance = _settingsProvider.TryGetSetting(Setting_IsThisTheLowestInstance, out settingValue) &&
+                    _isThisTheLowestInstance = _settingsProvider.TryGetSetting(Setting_IsThisTheLowestInstance, out settingValue) &&
                                                (bool.Parse(settingValue));
 
                 }
 
-                return _isThisTheLowersInstance.Value;
+                return _isThisTheLowestInstance.Value;
             }
         }
 

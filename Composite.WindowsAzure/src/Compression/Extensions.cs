@@ -85,23 +85,23 @@ namespace Composite.WindowsAzure.Compression
                 // Blocks until fewer than 10 extractions are running.
                 parallelLimit.WaitOne();
 
-                ZipArchive slave = null;
+                ZipArchive reader = null;
                 // A ZipArchive does not allow concurrent use, so each running entry gets its own
                 // reader, either a reused one or a new one. Without a path the entries are read
                 // from the one archive; workers read their entry before returning, on this thread.
                 if (FreeReaders.Count == 0)
                 {
-                    slave = path == null ? zip : ZipFile.OpenRead(path);
+                    reader = path == null ? zip : ZipFile.OpenRead(path);
                 }
                 else
-                    FreeReaders.TryDequeue(out slave);
+                    FreeReaders.TryDequeue(out reader);
 
-                worker(slave, entry.FullName, dirpath).ContinueWith(t =>
+                worker(reader, entry.FullName, dirpath).ContinueWith(t =>
                 {
                     // Returns the reader to the pool before freeing the slot, so the next entry
                     // can pick it up; a failed entry is kept to be thrown at the end.
                     if (t.IsFaulted) errors.Enqueue(t.Exception.InnerException);
-                    FreeReaders.Enqueue(slave);
+                    FreeReaders.Enqueue(reader);
                     parallelLimit.Release();
                 });
             }

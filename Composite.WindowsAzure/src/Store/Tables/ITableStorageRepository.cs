@@ -13,7 +13,7 @@ namespace Composite.WindowsAzure.Store.Tables
         /// <summary>
         /// Looks up the stored entity matching the given one.
         /// </summary>
-        Task<T> GetAsync(T algorithm);
+        Task<T> GetAsync(T entity);
 
         Task<TableResult> ReplaceAsync(T entity);
 

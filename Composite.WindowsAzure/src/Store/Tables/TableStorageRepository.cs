@@ -53,9 +53,9 @@ namespace Composite.WindowsAzure.Store.Tables
         /// Only PartitionKey and RowKey of the argument are read; the result is null when no row
         /// matches.
         /// </summary>
-        public async Task<T> GetAsync(T algorithm)
+        public async Task<T> GetAsync(T entity)
         {
-            var operation = TableOperation.Retrieve<T>(algorithm.PartitionKey, algorithm.RowKey);
+            var operation = TableOperation.Retrieve<T>(entity.PartitionKey, entity.RowKey);
             return (T)(await _table.ExecuteAsync(operation)).Result;            
         }
 

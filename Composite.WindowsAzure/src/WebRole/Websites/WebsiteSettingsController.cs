@@ -200,11 +200,11 @@ namespace Composite.WindowsAzure.WebRole.Websites
                     Trace.TraceInformation("ETag of DeploymentConfigurationStore was changed.");
 
                 _lastETag = eTagLookup;
-                var website = GetWebsiteSettings();
+                var websites = GetWebsiteSettings();
 
                 foreach (var localSite in AllWebsiteSettings)
                 {
-                    var remoteSite = website.FirstOrDefault(s => s.Name.Equals(localSite.Name, StringComparison.InvariantCultureIgnoreCase));
+                    var remoteSite = websites.FirstOrDefault(s => s.Name.Equals(localSite.Name, StringComparison.InvariantCultureIgnoreCase));
 
                     if (remoteSite == null)
                         removedWebsiteSettings.Add(localSite);
@@ -214,7 +214,7 @@ namespace Composite.WindowsAzure.WebRole.Websites
                 // and cannot change while it is being enumerated.
                 removedWebsiteSettings.ForEach(w => _websiteSettings.Remove(w));
 
-                foreach (var remoteSite in website)
+                foreach (var remoteSite in websites)
                 {
                     var localSite = AllWebsiteSettings.FirstOrDefault(s => s.Name.Equals(remoteSite.Name, StringComparison.InvariantCultureIgnoreCase));
 
@@ -253,10 +253,10 @@ namespace Composite.WindowsAzure.WebRole.Websites
         /// Both the name and the store name must be unused. Each conflict is traced before the
         /// result is returned.
         /// </summary>
-        private bool ValidateThatWebsiteCanBeAdded(List<WebsiteSetting> AllWebsiteSettings, WebsiteSetting remoteSite)
+        private bool ValidateThatWebsiteCanBeAdded(List<WebsiteSetting> websiteSettings, WebsiteSetting remoteSite)
         {
-            var nameFree = !AllWebsiteSettings.Any(s => s.Name == remoteSite.Name);
-            var containerNameFree = !AllWebsiteSettings.Any(s => s.StoreName == remoteSite.StoreName);
+            var nameFree = !websiteSettings.Any(s => s.Name == remoteSite.Name);
+            var containerNameFree = !websiteSettings.Any(s => s.StoreName == remoteSite.StoreName);
 
             if (!nameFree)
                 Trace.TraceError("A duplicate websitename '{0}' was found in '{1}'",
@@ -283,7 +283,7 @@ namespace Composite.WindowsAzure.WebRole.Websites
                 changeset.StoreName.New = changeset.StoreName.Old; // rollback
             }
 
-            // conditionally aquiring a lease for the websitesetting if possible/needed.
+            // conditionally acquiring a lease for the websitesetting if possible/needed.
             if (changeset.IsChanged &&
                    _settings != null &&
                    _settings.WebRoleManagerRollingUpdate &&
@@ -292,11 +292,11 @@ namespace Composite.WindowsAzure.WebRole.Websites
             {
                 // With rolling updates enabled, only the instance that gets the site's lease for
                 // the configured interval applies the change now. The other instances postpone it.
-                var lockAqquired = site.TryGetRollingUpdateLease(websiteConfigurationStore as IStoreAccessWithLease, _settings.WebRoleManagerRollingUpdateIntervalInSeconds);
+                var lockAcquired = site.TryGetRollingUpdateLease(websiteConfigurationStore as IStoreAccessWithLease, _settings.WebRoleManagerRollingUpdateIntervalInSeconds);
 
                 // A postponed changeset comes back on the next check, so the flag is set anew.
-                changeset.MissingRequiredUpdateLease = !lockAqquired;
-                if (!lockAqquired)
+                changeset.MissingRequiredUpdateLease = !lockAcquired;
+                if (!lockAcquired)
                 {
                     Trace.TraceWarning("Website '{0}' update postponed - failed to acquire an update lease.", site.Name);
                 }
@@ -320,8 +320,8 @@ namespace Composite.WindowsAzure.WebRole.Websites
         {
             // Lost or Added bindings
             return !(list1.Count == list2.Count
-                     && list1.All(siteA => list2.Any(siteB => siteB == siteA))
-                     && list2.All(siteB => list1.Any(siteA => siteB == siteA)));
+                     && list1.All(bindingA => list2.Any(bindingB => bindingB == bindingA))
+                     && list2.All(bindingB => list1.Any(bindingA => bindingB == bindingA)));
         }
 
         protected virtual void OnWebsiteSettingsChecked(WebsiteSettingsChangedEventArgs e)

@@ -57,7 +57,7 @@ namespace Composite.WindowsAzure.WebRole.Internals
 			// Fires once after 5 seconds; the handler re-arms it while running, so ticks never
 			// overlap.
 			_autoCommitTimer = new Timer(5000) { AutoReset = false };
-			_autoCommitTimer.Elapsed += Updating_UpdatingWebsite;
+			_autoCommitTimer.Elapsed += OnAutoCommitTimer;
 			_autoCommitTimer.Start();
 		}
 
@@ -149,7 +149,7 @@ namespace Composite.WindowsAzure.WebRole.Internals
 			_store.SaveXDocument(status, StatusFileName, null);
 		}
 
-		public void Updating_UpdatingWebsite(object sender, ElapsedEventArgs arg)
+		public void OnAutoCommitTimer(object sender, ElapsedEventArgs arg)
 		{
 			lock (_queue)
 			try

@@ -32,7 +32,7 @@ namespace Composite.WindowsAzure.WebRole.Plugins
             _roleEnvironment = roleEnvironment;
         }
 
-        public int Priority => 200;
+        public int Priority => WebrolePluginPriority.LOW;
 
         public async Task WebsitesPeriodeCheckAsync(object sender, WebsiteSettingsChangedEventArgs args)
         {
@@ -42,8 +42,8 @@ namespace Composite.WindowsAzure.WebRole.Plugins
                 // ends up tracked.
                 if (args.Changed)
                 {
-                    HandleRemovedWebites(args.Removed);
-                    HandleAddedWebites(args.Added);
+                    HandleRemovedWebsites(args.Removed);
+                    HandleAddedWebsites(args.Added);
                 }
                 await Task.WhenAll(HandleWebsiteStatusFiles());
             }
@@ -55,7 +55,7 @@ namespace Composite.WindowsAzure.WebRole.Plugins
             }
         }
 
-        private void HandleRemovedWebites(IEnumerable<WebsiteSetting> removed)
+        private void HandleRemovedWebsites(IEnumerable<WebsiteSetting> removed)
         {
             foreach (var site in removed)
             {
@@ -70,9 +70,9 @@ namespace Composite.WindowsAzure.WebRole.Plugins
             }
         }
 
-        private void HandleAddedWebites(IEnumerable<WebsiteSetting> Added)
+        private void HandleAddedWebsites(IEnumerable<WebsiteSetting> added)
         {
-            foreach (var site in Added)
+            foreach (var site in added)
             {
                 // TryAdd keeps the existing timestamp when the same setting is added twice.
                 _activeSites.TryAdd(site, DateTime.MinValue);

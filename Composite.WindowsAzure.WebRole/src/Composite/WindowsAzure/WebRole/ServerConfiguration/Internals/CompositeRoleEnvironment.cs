@@ -16,13 +16,13 @@ namespace Composite.WindowsAzure.WebRole.ServerConfiguration.Internals
             {
                 // Takes the numeric suffix after the last underscore in the instance id, so
                 // "WebRole_IN_2" gives 2. Any id without a numeric suffix throws FormatException.
-                var lowestId = int.Parse(RoleEnvironment.CurrentRoleInstance.Id.Split('_').Last());
+                var thisId = int.Parse(RoleEnvironment.CurrentRoleInstance.Id.Split('_').Last());
                 // Compares only instances of this instance's own role.
-                var lowestIid =
+                var lowestId =
                     RoleEnvironment.CurrentRoleInstance.Role.Instances
                         .Min(i => int.Parse(i.Id.Split('_').Last()));
 
-                return lowestId == lowestIid;
+                return thisId == lowestId;
             }
         }
 
