@@ -142,8 +142,7 @@ namespace Composite.WindowsAzure.Store
             {
                 throw new ArgumentException($"Container name '{name}' is longer than 63 characters.");
             }
-            var client = _client;
-            var container = client.GetContainerReference(name);
+            var container = _client.GetContainerReference(name);
             // Create throws if the container already exists.
             container.Create();
         }

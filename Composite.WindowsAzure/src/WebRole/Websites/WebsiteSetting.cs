@@ -83,7 +83,7 @@ namespace Composite.WindowsAzure.WebRole.Websites
         private readonly IEnumerable<WebsiteChangeTrigger> StoreTriggers;
 
         /// <summary>
-        /// Never set in the shown code; ETags are kept on each trigger's FileProfile instead.
+        /// Never set; ETags are kept on each trigger's FileProfile instead.
         /// </summary>
         private string ETag
         {
@@ -470,7 +470,7 @@ namespace Composite.WindowsAzure.WebRole.Websites
                 // existing file.
                 if (!lockFile.Exist)
                 {
-                    ((IStoreAccess)storeAccess).UploadFile(UPDATE_LOCK_FILE, () => Stream.Null);
+                    storeAccess.UploadFile(UPDATE_LOCK_FILE, () => Stream.Null);
                 }
             }
             catch (Exception)

@@ -22,7 +22,7 @@ namespace Composite.WindowsAzure.Store.UpSync.Internals
             {
                 // Compared by reference, so only the entries registered by this manipulation are
                 // removed.
-                _renames.RemoveAll(f => (object)f.Owner == (object)owner);
+                _renames.RemoveAll(f => f.Owner == owner);
             }
         }
 
