@@ -10,18 +10,18 @@ namespace Composite.WindowsAzure.WebRole.Plugins
     public interface IWebRolePlugin : IDisposable
     {
         /// <summary>
-        /// This priority is used to sort WebesitesPeriodicCheckAsync
+        /// This priority is used to sort WebsitesPeriodeCheckAsync
         /// </summary>
         int Priority { get; }
 
         /// <summary>
-        /// Called on each periodic check. The shown plugins return a completed task when there is
-        /// nothing to do.
+        /// Called on each periodic check. The plugins return a completed task when there is nothing
+        /// to do.
         /// </summary>
         Task WebsitesPeriodeCheckAsync(object sender, WebsiteSettingsChangedEventArgs args);
 
         /// <summary>
-        /// The shown implementations do no work here.
+        /// Called when a web role manager starts, before its first periodic check.
         /// </summary>
         Task InitializePluginAsync();
     }
